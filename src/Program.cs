@@ -1,0 +1,40 @@
+using System;
+using System.IO.Compression;
+using System.Net;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using Microsoft.Web.WebView2.Core;
+
+internal static class Program {
+    /// <summary>
+    /// SecurityProtocolType has no Tls13 member on .NET Framework 4.5, so the value is cast from
+    /// its number; older runtimes may reject it.
+    /// </summary>
+    private const SecurityProtocolType Tls13 = (SecurityProtocolType)12288;
+
+    [STAThread]
+    private static void Main() {
+        bool createdNew;
+        // The mutex is held for the whole run, so a second launch sees createdNew false and exits.
+        using (new Mutex(true, "LRSOneClickServer", out createdNew)) {
+            if (!createdNew) {
+                MessageBox.Show("LRS 一键开服已经在运行。", "LRS 一键开服");
+                return;
+            }
+
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            try {
+                ServicePointManager.SecurityProtocol =
+                    SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 |
+                    Tls13;
+            } catch {
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            }
+            ServicePointManager.Expect100Continue = false;
+            ServicePointManager.DefaultConnectionLimit = 16;
+            Application.Run(new MainForm());
+        }
+    }
+}
