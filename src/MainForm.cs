@@ -241,6 +241,10 @@ class MainForm : Form
             list.Add("https://mod.mcimirror.top" + url.Substring("https://cdn.modrinth.com".Length));
         if (url.StartsWith("https://piston-meta.mojang.com/") || url.StartsWith("https://launchermeta.mojang.com/"))
             list.Add("https://bmclapi2.bangbang93.com" + url.Substring(url.IndexOf(".com") + 4));
+        // SERVER_MIRROR=BASE：最后再试 BASE/HOST/PATH
+        string mirror = Environment.GetEnvironmentVariable("SERVER_MIRROR");
+        if (!string.IsNullOrEmpty(mirror) && url.StartsWith("https://"))
+            list.Add(mirror.TrimEnd('/') + "/" + url.Substring("https://".Length));
         return list.ToArray();
     }
 
@@ -939,7 +943,7 @@ class MainForm : Form
             string[] w = Directory.GetFiles(libs, "win_args.txt", SearchOption.AllDirectories);
             for (int i = 0; i < w.Length; i++)
             {
-                string rel = w[i].Substring(dir.Length).TrimStart('\\');
+                string rel = w[i].Substring(dir.Length).TrimStart('\\', '/');
                 if (rel.IndexOf("forge", StringComparison.OrdinalIgnoreCase) < 0) continue;
                 string extra = File.Exists(Path.Combine(dir, "user_jvm_args.txt")) ? "@user_jvm_args.txt " : "";
                 return min + " -Dfile.encoding=UTF-8 " + extra + "@\"" + rel + "\" nogui";
@@ -947,7 +951,7 @@ class MainForm : Form
             string[] u = Directory.GetFiles(libs, "unix_args.txt", SearchOption.AllDirectories);
             if (u.Length > 0 && w.Length > 0)
             {
-                string rel = w[0].Substring(dir.Length).TrimStart('\\');
+                string rel = w[0].Substring(dir.Length).TrimStart('\\', '/');
                 string extra = File.Exists(Path.Combine(dir, "user_jvm_args.txt")) ? "@user_jvm_args.txt " : "";
                 return min + " -Dfile.encoding=UTF-8 " + extra + "@\"" + rel + "\" nogui";
             }
