@@ -155,11 +155,11 @@ public sealed class App : IDisposable
         return p;
     }
 
-    public static void Copy(string from, string to)
+    // The build's files only: what a run leaves in the folder (instances/, userdata/, …) stays behind.
+    static void Copy(string from, string to)
     {
         Directory.CreateDirectory(to);
         foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)), true);
-        foreach (string d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
     }
 
     static string FindRoot()
