@@ -108,6 +108,12 @@ public sealed class App : IDisposable
 
     public JsonNode Ask(string cmd, object fields = null) { return Wait(Send(cmd, fields)); }
 
+    // Drops what came for id so far: the console's answers all share the id "srv".
+    public void Forget(string id)
+    {
+        lock (answers) answers.RemoveAll(x => (string)x["id"] == id);
+    }
+
     public List<JsonNode> All(string id)
     {
         lock (answers) return answers.Where(x => (string)x["id"] == id).ToList();

@@ -1,0 +1,79 @@
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using Xunit;
+
+// Job 5, and the Forge/NeoForge branch of job 4: the server runs under Java, with its console,
+// players and commands.
+[Collection("app")]
+public class ServerTests
+{
+    readonly App app;
+    public ServerTests(App app) { this.app = app; }
+
+    // Installs a plain server of type on a free port; returns the port.
+    int Install(string slug, string type, string ver)
+    {
+        int port = App.FreePort();
+        var done = app.Ask("install", new { slug, loader = new { type, mc = "1.21.1", ver }, mem = 1024, port, online = false });
+        Assert.Equal("done", (string)done["ev"]);
+        return port;
+    }
+
+    string Launch(string slug)
+    {
+        app.Forget("srv");
+        string id = app.Send("launch", new { slug, mem = 1024 });
+        Assert.Equal("started", (string)app.Wait(id)["ev"]);
+        app.Wait("srv", "ready");
+        return id;
+    }
+
+    void Stop(string id)
+    {
+        app.Send("stop");
+        app.Wait("srv", "stopping");
+        Assert.Equal(0, (int)app.Wait(id, "exit")["code"]);
+    }
+
+    [Fact]
+    public void AServerRunsTakesPlayersAndCommandsAndStops()
+    {
+        int port = Install("run", "vanilla", "");
+        string id = Launch("run");
+        Assert.Equal("running", (string)app.Ask("launch", new { slug = "run" })["code"]);
+
+        using (var player = new TcpClient("127.0.0.1", port))
+        {
+            player.GetStream().Write("Steve\n"u8);
+            var joined = app.Wait("srv", "player");
+            Assert.Equal("Steve", (string)joined["name"]);
+            Assert.True((bool)joined["joined"]);
+        }
+        for (int i = 0; i < 200 && app.All("srv").Count(x => (string)x["ev"] == "player") < 2; i++) System.Threading.Thread.Sleep(50);
+        Assert.False((bool)app.All("srv").Last(x => (string)x["ev"] == "player")["joined"]);
+
+        app.Send("stdin", new { text = "say hello" });
+        for (int i = 0; i < 200 && !app.All("srv").Any(x => ((string)x["line"] ?? "").Contains("say hello")); i++) System.Threading.Thread.Sleep(50);
+        Assert.Contains(app.All("srv"), x => ((string)x["line"] ?? "").Contains("say hello"));
+        Stop(id);
+    }
+
+    [Fact]
+    public void LaunchingAMissingInstanceAnswersNodir()
+    {
+        Assert.Equal("nodir", (string)app.Ask("launch", new { slug = "never-installed" })["code"]);
+    }
+
+    [Theory]
+    [InlineData("forge", "52.0.1", "libraries/net/minecraftforge/forge/1.21.1-52.0.1/win_args.txt")]
+    [InlineData("neoforge", "21.1.77", "libraries/net/neoforged/neoforge/21.1.77/win_args.txt")]
+    public void AForgeServerInstallsThroughItsInstallerAndStarts(string type, string ver, string args)
+    {
+        Install(type, type, ver);
+        Assert.True(File.Exists(Path.Combine(app.Dir, "instances", type, args)));
+        Assert.True(File.Exists(Path.Combine(app.Dir, "instances", type, "user_jvm_args.txt")));
+        Stop(Launch(type));
+    }
+}
