@@ -41,19 +41,9 @@ static class Json
         return "";
     }
 
-    public static double N(Dictionary<string, object> d, string key)
-    {
-        object v = Get(d, key);
-        if (v is double) return (double)v;
-        if (v is string) return ToNum((string)v);
-        return 0;
-    }
+    public static double N(Dictionary<string, object> d, string key) { return Get(d, key) is double n ? n : 0; }
 
-    public static bool B(Dictionary<string, object> d, string key)
-    {
-        object v = Get(d, key);
-        return v is bool ? (bool)v : S(d, key) == "true";
-    }
+    public static bool B(Dictionary<string, object> d, string key) { return Get(d, key) is bool b && b; }
 
     public static Dictionary<string, object> O(Dictionary<string, object> d, string key) { return Get(d, key) as Dictionary<string, object>; }
 

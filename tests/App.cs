@@ -54,11 +54,11 @@ public sealed class App : IDisposable
             ["BROWSER"] = "true",
             ["MONO_IOMAP"] = "all"
         });
-        for (int i = 0; i < 300 && !Answers(Mirror + "/version.json", bridge); i++) Thread.Sleep(100);
+        for (int i = 0; i < 300 && !Ready(Mirror + "/version.json", bridge); i++) Thread.Sleep(100);
         new Thread(Poll) { IsBackground = true }.Start();
     }
 
-    bool Answers(string services, int bridgePort)
+    bool Ready(string services, int bridgePort)
     {
         try
         {

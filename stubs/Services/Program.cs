@@ -71,7 +71,7 @@ class Services
         switch (host)
         {
             case "api.modrinth.com":
-                if (rest == "v2/search") return Search(ctx, ctx.Request.QueryString["query"] ?? "", me);
+                if (rest == "v2/search") return Search(ctx, ctx.Request.QueryString["query"] ?? "");
                 if (p.Length == 4 && p[0] == "v2" && p[1] == "project" && p[3] == "version") return Versions(ctx, p[2], me);
                 return false;
             case "cdn.modrinth.com":
@@ -158,7 +158,7 @@ class Services
         return a;
     }
 
-    static bool Search(HttpListenerContext ctx, string query, string me)
+    static bool Search(HttpListenerContext ctx, string query)
     {
         var hits = new JsonArray();
         foreach (var pack in Packs())
