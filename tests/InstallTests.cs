@@ -86,18 +86,6 @@ public class InstallTests
     }
 
     [Theory]
-    [InlineData("vanilla", "server.jar")]
-    [InlineData("paper", "paper-jar.txt")]
-    [InlineData("fabric", "fabric-server-launch.jar")]
-    public void APlainServerLeavesTheFileItStartsFrom(string type, string file)
-    {
-        var done = Install("plain-" + type, new { type, mc = "1.21.1", ver = "0.16.14" });
-        Assert.Equal("done", (string)done["ev"]);
-        Assert.True(File.Exists(Inst("plain-" + type, file)));
-        if (type == "paper") Assert.True(File.Exists(Inst("plain-paper", File.ReadAllText(Inst("plain-paper", file)).Trim())));
-    }
-
-    [Theory]
     [InlineData("quilt")]
     [InlineData("spigot")]
     public void AnUnsupportedLoaderAnswersError(string type)

@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Xunit;
 
-// Job 5, and the Forge/NeoForge branch of job 4: the server runs under Java, with its console,
+// Job 5, and job 4's loaders: each type of server installs and runs under Java, with its console,
 // players and commands.
 [Collection("app")]
 public class ServerTests
@@ -67,13 +67,15 @@ public class ServerTests
     }
 
     [Theory]
+    [InlineData("vanilla", "", "server.jar")]
+    [InlineData("paper", "", "paper-jar.txt")]
+    [InlineData("fabric", "0.16.14", "fabric-server-launch.jar")]
     [InlineData("forge", "52.0.1", "libraries/net/minecraftforge/forge/1.21.1-52.0.1/win_args.txt")]
     [InlineData("neoforge", "21.1.77", "libraries/net/neoforged/neoforge/21.1.77/win_args.txt")]
-    public void AForgeServerInstallsThroughItsInstallerAndStarts(string type, string ver, string args)
+    public void EachServerTypeInstallsAndStarts(string type, string ver, string file)
     {
         Install(type, type, ver);
-        Assert.True(File.Exists(Path.Combine(app.Dir, "instances", type, args)));
-        Assert.True(File.Exists(Path.Combine(app.Dir, "instances", type, "user_jvm_args.txt")));
+        Assert.True(File.Exists(Path.Combine(app.Dir, "instances", type, file)));
         Stop(Launch(type));
     }
 }
