@@ -54,16 +54,17 @@ public sealed class App : IDisposable
             ["BROWSER"] = "true",
             ["MONO_IOMAP"] = "all"
         });
-        for (int i = 0; i < 300 && !Ready(Mirror + "/version.json", bridge); i++) Thread.Sleep(100);
+        for (int i = 0; i < 300 && !Ready(); i++) Thread.Sleep(100);
         new Thread(Poll) { IsBackground = true }.Start();
     }
 
-    bool Ready(string services, int bridgePort)
+    // Both listeners answer: the stand-in hosts' and the renderer's.
+    bool Ready()
     {
         try
         {
-            http.GetAsync(services).Wait();
-            return http.GetAsync("http://127.0.0.1:" + bridgePort + "/app.html").Result.IsSuccessStatusCode;
+            http.GetAsync(Mirror + "/version.json").Wait();
+            return http.GetAsync("http://127.0.0.1:" + bridge + "/app.html").Result.IsSuccessStatusCode;
         }
         catch (Exception) { return false; }
     }
@@ -112,11 +113,6 @@ public sealed class App : IDisposable
     public void Forget(string id)
     {
         lock (answers) answers.RemoveAll(x => (string)x["id"] == id);
-    }
-
-    public List<JsonNode> All(string id)
-    {
-        lock (answers) return answers.Where(x => (string)x["id"] == id).ToList();
     }
 
     void Poll()

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -50,13 +49,13 @@ public class ServerTests
             var joined = app.Wait("srv", "player");
             Assert.Equal("Steve", (string)joined["name"]);
             Assert.True((bool)joined["joined"]);
+            app.Forget("srv");
         }
-        for (int i = 0; i < 200 && app.All("srv").Count(x => (string)x["ev"] == "player") < 2; i++) System.Threading.Thread.Sleep(50);
-        Assert.False((bool)app.All("srv").Last(x => (string)x["ev"] == "player")["joined"]);
+        Assert.False((bool)app.Wait("srv", "player")["joined"]);
 
+        app.Forget("srv");
         app.Send("stdin", new { text = "say hello" });
-        for (int i = 0; i < 200 && !app.All("srv").Any(x => ((string)x["line"] ?? "").Contains("say hello")); i++) System.Threading.Thread.Sleep(50);
-        Assert.Contains(app.All("srv"), x => ((string)x["line"] ?? "").Contains("say hello"));
+        Assert.Contains("say hello", (string)app.Wait("srv", "log")["line"]);
         Stop(id);
     }
 

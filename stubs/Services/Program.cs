@@ -209,9 +209,10 @@ class Services
     static bool Manifest(HttpListenerContext ctx, string me)
     {
         var versions = new JsonArray();
-        foreach (string v in GameVersions())
+        var held = GameVersions().ToList();
+        foreach (string v in held)
             versions.Add(new JsonObject { ["id"] = v, ["type"] = "release", ["url"] = me + "/piston-meta.mojang.com/v1/packages/" + Uri.EscapeDataString(v) + ".json" });
-        string latest = GameVersions().FirstOrDefault() ?? "";
+        string latest = held.FirstOrDefault() ?? "";
         Send(ctx, 200, new JsonObject { ["latest"] = new JsonObject { ["release"] = latest, ["snapshot"] = latest }, ["versions"] = versions });
         return true;
     }
