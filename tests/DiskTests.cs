@@ -77,13 +77,13 @@ public class DiskTests
     }
 
     [Theory]
-    [InlineData("file:///etc/passwd")]
-    [InlineData("")]
-    public void OpenUrlRefusesWhatIsNotAWebAddress(string url)
+    [InlineData("file:///etc/passwd", "只允许打开 http/https 地址")]
+    [InlineData("", "地址为空")]
+    public void OpenUrlRefusesWhatIsNotAWebAddress(string url, string why)
     {
         var e = app.Ask("openUrl", new { url });
         Assert.Equal("error", (string)e["ev"]);
-        Assert.Equal("open", (string)e["code"]);
+        Assert.Equal(why, (string)e["msg"]);
     }
 
     [Fact]
