@@ -178,7 +178,7 @@ namespace Microsoft.Web.WebView2.Core
             string body;
             using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
             bool isString = ctx.Request.Url.Query == "?string";
-            var e = new CoreWebView2WebMessageReceivedEventArgs(isString ? Quote(body) : body, isString ? body : null);
+            var e = new CoreWebView2WebMessageReceivedEventArgs(isString ? Json.Q(body) : body, isString ? body : null);
             // WebView2 raises its events on the UI thread.
             owner.BeginInvoke(new Action(() =>
             {
@@ -225,18 +225,6 @@ namespace Microsoft.Web.WebView2.Core
             ctx.Response.AddHeader("Cache-Control", "no-store");
             ctx.Response.ContentLength64 = data.Length;
             ctx.Response.OutputStream.Write(data, 0, data.Length);
-        }
-
-        static string Quote(string s)
-        {
-            var sb = new StringBuilder("\"");
-            foreach (char c in s)
-            {
-                if (c == '"' || c == '\\') sb.Append('\\').Append(c);
-                else if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
-                else sb.Append(c);
-            }
-            return sb.Append('"').ToString();
         }
     }
 }
