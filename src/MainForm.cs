@@ -14,6 +14,7 @@ using System.Globalization;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using System.IO.Compression;
+using System.Linq;
 
 // 主窗口：无边框，WebView2 承载页面。
 // 网络与文件系统操作放在后台线程，通过 WebMessage 事件推回页面，
@@ -49,6 +50,8 @@ class MainForm : Form
     [DllImport("dwmapi.dll")] static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int value, int size);
 
     [DllImport("gdi32.dll")] static extern IntPtr CreateRoundRectRgn(int l, int t, int r, int b, int w, int h);
+
+    [DllImport("gdi32.dll")] static extern bool DeleteObject(IntPtr h);
 
     public MainForm()
     {
@@ -275,6 +278,7 @@ class MainForm : Form
                 last = we;
                 var r = we.Response as HttpWebResponse;
                 status = r != null ? (int)r.StatusCode : 0;
+                if (r != null) r.Close();
             }
             catch (Exception ex)
             {
@@ -357,12 +361,14 @@ class MainForm : Form
                     if (File.Exists(dest)) File.Delete(dest);
                     File.Move(tmp, dest);
                     EvtProgress(id, stage, got, total, true);
+                    hr.Close();
                     return;
                 }
                 File.Delete(tmp);
                 got -= resume;
                 resume = 0;
             }
+            if (hr != null) hr.Close();
             throw;
         }
         using (resp)
@@ -563,7 +569,8 @@ class MainForm : Form
             if (zip != null && oCount > 0)
             {
                 int done = 0;
-                foreach (ZipArchiveEntry e in zip.Entries)
+                // server-overrides 最后解压，覆盖同名的 overrides 文件
+                foreach (ZipArchiveEntry e in zip.Entries.OrderBy(x => x.FullName.Replace('\\', '/').StartsWith("server-overrides/")))
                 {
                     if (IsCancelled()) throw new Exception("已取消安装");
                     string full = e.FullName.Replace('\\', '/');
@@ -831,7 +838,7 @@ class MainForm : Form
     static string SetProp(string text, string key, string value)
     {
         string pattern = "(?m)^" + Regex.Escape(key) + "=.*$";
-        if (Regex.IsMatch(text, pattern)) return Regex.Replace(text, pattern, key + "=" + value);
+        if (Regex.IsMatch(text, pattern)) return Regex.Replace(text, pattern, m => key + "=" + value);
         if (!text.EndsWith("\n")) text += "\r\n";
         return text + key + "=" + value + "\r\n";
     }
@@ -930,7 +937,7 @@ class MainForm : Form
             server.BeginErrorReadLine();
             SendRaw(Head(id, "started") + ",\"dir\":" + Json.Q(dir) + "}");
         }
-        catch (Exception e) { SendError(id, "启动失败：" + e.Message, "launch"); }
+        catch (Exception e) { server = null; SendError(id, "启动失败：" + e.Message, "launch"); }
     }
 
     string BuildLaunchArgs(string dir, int mem)
@@ -1810,7 +1817,10 @@ class MainForm : Form
         try
         {
             IntPtr rgn = CreateRoundRectRgn(0, 0, Width + 1, Height + 1, 18, 18);
+            Region old = Region;
             Region = Region.FromHrgn(rgn);
+            DeleteObject(rgn);
+            if (old != null) old.Dispose();
         }
         catch { }
     }

@@ -65,6 +65,14 @@ public class ServerTests
         Assert.Equal("nodir", (string)app.Ask("launch", new { slug = "never-installed" })["code"]);
     }
 
+    [Fact]
+    public void AJavaThatCannotStartLeavesTheServerFreeToLaunchAgain()
+    {
+        Install("badjava", "vanilla", "");
+        Assert.Equal("launch", (string)app.Ask("launch", new { slug = "badjava", java = "/no/such/java", mem = 1024 })["code"]);
+        Stop(Launch("badjava"));
+    }
+
     [Theory]
     [InlineData("vanilla", "", "server.jar")]
     [InlineData("paper", "", "paper-jar.txt")]
