@@ -7,12 +7,6 @@ using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
 
 internal static class Program {
-    /// <summary>
-    /// SecurityProtocolType has no Tls13 member on .NET Framework 4.5, so the value is cast from
-    /// its number; older runtimes may reject it.
-    /// </summary>
-    private const SecurityProtocolType Tls13 = (SecurityProtocolType)12288;
-
     [STAThread]
     private static void Main() {
         bool createdNew;
@@ -28,7 +22,7 @@ internal static class Program {
             try {
                 ServicePointManager.SecurityProtocol =
                     SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 |
-                    Tls13;
+                    SecurityProtocolType.Tls13;
             } catch {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             }
