@@ -115,12 +115,11 @@ class MainForm : Form
                 ApplyWindow(quick);
                 return;
             }
-            string raw = msg;
             ThreadPool.QueueUserWorkItem(st =>
             {
                 try { HandleCommand((string)st); }
                 catch (Exception x) { SendError("", x.Message, "exception"); }
-            }, raw);
+            }, msg);
         }
         else
         {
@@ -470,7 +469,7 @@ class MainForm : Form
                     string url = Json.S(pack, "url");
                     string sha1 = Json.S(pack, "sha1");
                     archive = Path.Combine(cacheDir, slug + ".mrpack");
-                    if (packSize <= 0 && File.Exists(archive)) packSize = File.Exists(archive) ? new FileInfo(archive).Length : 0;
+                    if (packSize <= 0 && File.Exists(archive)) packSize = new FileInfo(archive).Length;
                     if (total <= 0) total = packSize > 0 ? packSize : 1;
                     DownloadFile(id, "pack", Mirrors(url), archive, sha1, ref got, total);
                 }
@@ -929,8 +928,7 @@ class MainForm : Form
             server.EnableRaisingEvents = true;
             server.Exited += (s2, e2) =>
             {
-                string i = id;
-                SendRaw(Head(i, "exit") + ",\"code\":" + (server != null ? server.ExitCode : -1) + "}");
+                SendRaw(Head(id, "exit") + ",\"code\":" + (server != null ? server.ExitCode : -1) + "}");
             };
             server.Start();
             server.BeginOutputReadLine();
