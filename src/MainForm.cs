@@ -926,7 +926,7 @@ class MainForm : Form
             server.OutputDataReceived += OnServerLine;
             server.ErrorDataReceived += OnServerLine;
             server.EnableRaisingEvents = true;
-            server.Exited += (s2, e2) =>
+            server.Exited += (s, e) =>
             {
                 SendRaw(Head(id, "exit") + ",\"code\":" + (server != null ? server.ExitCode : -1) + "}");
             };
@@ -940,7 +940,7 @@ class MainForm : Form
 
     string BuildLaunchArgs(string dir, int mem)
     {
-        string min = "-Xmx" + mem + "M -Xms" + Math.Max(512, mem / 2) + "M";
+        string memArgs = "-Xmx" + mem + "M -Xms" + Math.Max(512, mem / 2) + "M";
         // Forge/NeoForge 新版选择参数文件
         string libs = Path.Combine(dir, "libraries");
         if (Directory.Exists(libs))
@@ -951,37 +951,37 @@ class MainForm : Form
                 string rel = w[i].Substring(dir.Length).TrimStart('\\', '/');
                 if (rel.IndexOf("forge", StringComparison.OrdinalIgnoreCase) < 0) continue;
                 string extra = File.Exists(Path.Combine(dir, "user_jvm_args.txt")) ? "@user_jvm_args.txt " : "";
-                return min + " -Dfile.encoding=UTF-8 " + extra + "@\"" + rel + "\" nogui";
+                return memArgs + " -Dfile.encoding=UTF-8 " + extra + "@\"" + rel + "\" nogui";
             }
             string[] u = Directory.GetFiles(libs, "unix_args.txt", SearchOption.AllDirectories);
             if (u.Length > 0 && w.Length > 0)
             {
                 string rel = w[0].Substring(dir.Length).TrimStart('\\', '/');
                 string extra = File.Exists(Path.Combine(dir, "user_jvm_args.txt")) ? "@user_jvm_args.txt " : "";
-                return min + " -Dfile.encoding=UTF-8 " + extra + "@\"" + rel + "\" nogui";
+                return memArgs + " -Dfile.encoding=UTF-8 " + extra + "@\"" + rel + "\" nogui";
             }
         }
         string[] launchers = new[] { "fabric-server-launch.jar", "quilt-server-launch.jar" };
         for (int i = 0; i < launchers.Length; i++)
         {
             string jar = Path.Combine(dir, launchers[i]);
-            if (File.Exists(jar)) return min + " -Dfile.encoding=UTF-8 -jar \"" + launchers[i] + "\" nogui";
+            if (File.Exists(jar)) return memArgs + " -Dfile.encoding=UTF-8 -jar \"" + launchers[i] + "\" nogui";
         }
         string paperHint = Path.Combine(dir, "paper-jar.txt");
         if (File.Exists(paperHint))
         {
             string name = File.ReadAllText(paperHint).Trim();
-            if (name.Length > 0 && File.Exists(Path.Combine(dir, name))) return min + " -Dfile.encoding=UTF-8 -jar \"" + name + "\" nogui";
+            if (name.Length > 0 && File.Exists(Path.Combine(dir, name))) return memArgs + " -Dfile.encoding=UTF-8 -jar \"" + name + "\" nogui";
         }
         string serverJar = Path.Combine(dir, "server.jar");
-        if (File.Exists(serverJar)) return min + " -Dfile.encoding=UTF-8 -jar \"server.jar\" nogui";
+        if (File.Exists(serverJar)) return memArgs + " -Dfile.encoding=UTF-8 -jar \"server.jar\" nogui";
         // 兜底：任意一个非 installer 的根目录 jar
         string[] any = Directory.GetFiles(dir, "*.jar", SearchOption.TopDirectoryOnly);
         for (int i = 0; i < any.Length; i++)
         {
             string name = Path.GetFileName(any[i]);
             if (name.IndexOf("installer", StringComparison.OrdinalIgnoreCase) >= 0) continue;
-            return min + " -Dfile.encoding=UTF-8 -jar \"" + name + "\" nogui";
+            return memArgs + " -Dfile.encoding=UTF-8 -jar \"" + name + "\" nogui";
         }
         return null;
     }
